@@ -233,6 +233,13 @@ namespace System.Windows.Controls
 
         protected virtual void OnContentChanged(object oldContent, object newContent) { }
 
+        protected override Size MeasureOverride(Size availableSize)
+        {
+            // Content shown as text: sized like a text block, with the touch padding.
+            if (!VisualChildren.Any() && Content != null) return new Size(Math.Min(availableSize.Width, Convert.ToString(Content).Length * FontSize * 0.5 + 24), FontSize * 4 / 3 + 24);
+            return base.MeasureOverride(availableSize);
+        }
+
         internal override IEnumerable<UIElement> TemplatelessChildren
         {
             get

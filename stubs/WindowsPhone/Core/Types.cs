@@ -118,12 +118,14 @@ namespace System.Windows
 
     public class ValidationErrorEventArgs : RoutedEventArgs { }
 
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class TemplatePartAttribute : Attribute
     {
         public string Name { get; set; }
         public Type Type { get; set; }
     }
 
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class TemplateVisualStateAttribute : Attribute
     {
         public string Name { get; set; }

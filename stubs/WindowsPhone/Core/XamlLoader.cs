@@ -225,6 +225,8 @@ namespace System.Windows
             }
             var type = ResolveType(e.Name.NamespaceName, e.Name.LocalName);
             if (type == null) throw new InvalidOperationException("Unknown element " + e.Name);
+            if (!e.HasElements && e.Value.Trim().Length > 0 && (type.IsValueType || type.GetConstructor(Type.EmptyTypes) == null))
+                return XamlValue.Convert(e.Value.Trim(), type, s => TypeOf(e, s));
             var obj = Activator.CreateInstance(type);
             var template = obj as FrameworkTemplate;
             if (template != null)

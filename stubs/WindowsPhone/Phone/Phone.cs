@@ -170,8 +170,23 @@ namespace Microsoft.Phone.Controls
             PhoneHost.Print("[page] " + path);
             if (Navigated != null) Navigated(this, e);
             page.RaiseNavigatedTo(e);
+            LayoutPage();
             if (IsLoaded) page.RaiseLoaded(); else RaiseLoaded();
             return true;
+        }
+
+        /// <summary>Lays the page out at 480 x 800, less 32 for a visible tray and 72 for a visible bar.</summary>
+        internal void LayoutPage()
+        {
+            var page = Content as PhoneApplicationPage;
+            if (page == null) return;
+            double tray = SystemTray.GetIsVisible(page) ? 32 : 0;
+            double bar = page.ApplicationBar != null && page.ApplicationBar.IsVisible ? 72 : 0;
+            var size = new Size(480, 800 - tray - bar);
+            page.Measure(size);
+            page.Arrange(new Rect(0, tray, size.Width, size.Height));
+            lock (System.Windows.Controls.Primitives.Popup.Open)
+                foreach (var p in System.Windows.Controls.Primitives.Popup.Open.ToList()) p.LayoutOnScreen(new Size(480, 800));
         }
 
         /// <summary>Finds the page class whose markup is at the path in the app's assembly.</summary>
