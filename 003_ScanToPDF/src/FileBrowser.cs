@@ -13,7 +13,6 @@ using Microsoft.Phone.Tasks;
 using Microsoft.Phone.Shell;
 using ScanToPDF;
 using SkyDriveClient;
-using Microsoft.Devices;
 using System.Windows.Threading;
 
 namespace ScanToPDF
@@ -57,7 +56,7 @@ namespace ScanToPDF
                 HideProgress();
             });
 
-            if (e.Result == SkyDriveClient.OperationResult.Success)
+            if (e.Result == SkyDriveClient.OperationResult.Done)
             {
                 var forShare = new EmailComposeTask();
                 forShare.Body = _fileToUpload + Environment.NewLine + e.Link;
@@ -67,7 +66,7 @@ namespace ScanToPDF
                     forShare.Show();
                 });
             }
-            else if (e.Result == SkyDriveClient.OperationResult.Cancelled)
+            else if (e.Result == SkyDriveClient.OperationResult.Canceled)
             {
                 // do nothing
             }
@@ -179,7 +178,7 @@ namespace ScanToPDF
             }
             else
             {
-                client.LoginAsync();
+                client.LoginAsync(Themes.dark);
             }
         }
 
@@ -197,7 +196,7 @@ namespace ScanToPDF
             {
                 PhoneApplicationService.Current.UserIdleDetectionMode = IdleDetectionMode.Enabled;
                 HideProgress();
-                if (e.Result == UploadFileResult.Success)
+                if (e.Result == UploadFileResult.Done)
                 {
                     if (cbDoShare.IsChecked.Value)
                     {
@@ -210,7 +209,7 @@ namespace ScanToPDF
                         MessageBox.Show(AppResources.st_uploaded);
                     }
                 }
-                else if (e.Result == UploadFileResult.Cancelled || e.Result == UploadFileResult.Failed)
+                else if (e.Result == UploadFileResult.Canceled || e.Result == UploadFileResult.Error)
                 {
                     MessageBox.Show(AppResources.st_errorUpload+Environment.NewLine + e.Error);
                 }
@@ -219,7 +218,7 @@ namespace ScanToPDF
 
         void client_OnLoginComplete(object sender, SkyDriveClient.EventArgClasses.LoginResultEventArgs e)
         {
-            if (e.result == LoginResult.Success)
+            if (e.result == LoginResult.Logged)
             {
                 UploadFile(_fileToUpload, false);
                 (this.ApplicationBar.MenuItems[0] as ApplicationBarMenuItem).IsEnabled=true;

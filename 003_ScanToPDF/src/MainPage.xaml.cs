@@ -37,6 +37,10 @@ namespace ScanToPDF
         /// </summary>
         public bool _inMainMenu = false;
         private bool _isInNewProjectMenu = false;
+        /// <summary>
+        /// The token of a picture shared from the library, waiting for a project to be loaded.
+        /// </summary>
+        string _sharedToken;
         public ProgressIndicator progressBar { get; set; } 
 
         /// <summary>
@@ -165,6 +169,8 @@ namespace ScanToPDF
                 
             }
             progressBar.IsVisible = false;
+            if (ret == true)
+                ImportSharedPicture();
             // Runs after the catch too, when _project is null.
             UpdateProjectDetail();
 
@@ -228,7 +234,7 @@ namespace ScanToPDF
                     //after init - ask for review
                     Daltedor.Utils.ReviewCh.CheckReview(AppResources.st_makereview,
                             AppResources.st_makereview_review, AppResources.st_makereview_yes, 
-                            AppResources.st_makereview_not); 
+                            AppResources.st_makereview_not, null); 
                 });
                 ShowMenu();
             }
@@ -242,7 +248,24 @@ namespace ScanToPDF
 
             IDictionary<string, string> parameters=base.NavigationContext.QueryString;
             // A token arrives when the app is opened from the picture library to import a photo.
-            if (parameters.ContainsKey("token"))
+            // The app then starts afresh with no project open, so the photo is kept for the project
+            // the user opens or creates from the menu (LoadSelectedProject); only the first
+            // navigation takes it, as the page's address keeps the token on later returns.
+            if (parameters.ContainsKey("token") && _isLoaded == false)
+                _sharedToken = parameters["token"];
+
+            base.OnNavigatedTo(e);
+        }
+
+        /// <summary>
+        /// Imports the picture shared from the library, once, into the project just loaded; the
+        /// trial's one-page limit holds here too.
+        /// </summary>
+        private void ImportSharedPicture()
+        {
+            string token = _sharedToken;
+            _sharedToken = null;
+            if (token != null)
             {
                 if (TrialHelper._isTrial == true && _projectPages != null && _projectPages.Count >= 1)
                 {
@@ -251,7 +274,7 @@ namespace ScanToPDF
                 }
                 
                 Microsoft.Xna.Framework.Media.MediaLibrary ml = new MediaLibrary();
-                Picture p = ml.GetPictureFromToken(parameters["token"]);
+                Picture p = ml.GetPictureFromToken(token);
 
                 int max = 0;
                 if (_projectPages.Count > 0)
@@ -261,10 +284,6 @@ namespace ScanToPDF
                 p.Dispose();
 
             }
-
-            
-
-            base.OnNavigatedTo(e);
         }
 
         /// <summary>

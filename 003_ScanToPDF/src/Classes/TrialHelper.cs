@@ -3,7 +3,6 @@
  * page.
  */
 using Microsoft.Phone.Tasks;
-using ExpressionEvolution;
 
 namespace ScanToPDF.Classes
 {
@@ -15,7 +14,7 @@ namespace ScanToPDF.Classes
         {
             // The left button carries the st_makereview_yes label, so that answer opens the store.
             var result = EEMessageBox.Show(title + " " + AppResources.st_doyouwanttobuy, "Trial", AppResources.st_makereview_yes, AppResources.st_makereview_not, null);
-            if (result == EEMessageBoxResult.LeftButton)
+            if (result == EEMessageBoxResult.Button1)
             {
                 var md = new MarketplaceDetailTask();
                 md.Show();
