@@ -101,6 +101,9 @@ namespace WindowsPhone.Device
         public void Quit()
         {
             if (!IsRunning) return;
+            // Closing the app takes down a message box or chooser it left open.
+            PhoneHost.Answer("none");
+            Microsoft.Phone.Tasks.PhotoChooserTask.Answer(null);
             Post(() =>
             {
                 var app = Application.Current;

@@ -1,0 +1,114 @@
+using System.IO;
+using System.Linq;
+using System.Windows.Controls;
+using System.Windows.Data;
+using ScanToPDF;
+using ScanToPDF.Classes;
+using ScanToPDF.Converters;
+using StbImageWriteSharp;
+using Xunit;
+
+namespace Tests
+{
+    public class ScanToPdfAppTests
+    {
+        internal static readonly System.Reflection.Assembly App = typeof(ScanToPDF.App).Assembly;
+
+        /// <summary>A plain JPEG of the given size.</summary>
+        internal static byte[] Jpeg(int width, int height)
+        {
+            var pixels = new byte[width * height * 3];
+            for (int i = 0; i < pixels.Length; i++) pixels[i] = (byte)(i * 7);
+            var ms = new MemoryStream();
+            new ImageWriter().WriteJpg(pixels, width, height, ColorComponents.RedGreenBlue, ms, 80);
+            return ms.ToArray();
+        }
+
+        [Fact]
+        public void StartUpgradesOldItemsIntoOldProjectAndAsksForReviewOnTheSeventhStart()
+        {
+            using (var d = new TestDevice(App, false))
+            {
+                var items = Path.Combine(d.Store, "items");
+                Directory.CreateDirectory(items);
+                File.WriteAllBytes(Path.Combine(items, "1.jpg"), Jpeg(30, 40));
+                File.WriteAllBytes(Path.Combine(items, "2.jpg"), Jpeg(40, 30));
+                d.Device.Start();
+                Assert.False(Directory.Exists(items));
+                Assert.True(Directory.Exists(Path.Combine(d.Store, "saved")));
+                Assert.Equal(new[] { "1.jpg", "2.jpg" }, Directory.GetFiles(Path.Combine(d.Store, "projects", "1"), "*.jpg").Select(Path.GetFileName).OrderBy(n => n));
+                Assert.Contains("\"Old Project\"", d.Run("screen"));
+                Assert.True(TrialHelper._isTrial);
+                var output = d.Run("select lbAllProjects 0", "tap open project", "screen");
+                Assert.Contains("#txtProjectName \"Old Project\"", output);
+                Assert.Contains("#txtCount \"2\"", output);
+                for (int i = 2; i < 7; i++) { d.Device.Start(); Assert.DoesNotContain("[message]", d.Run()); }
+                d.Device.Start();
+                Assert.Contains("[message] " + AppResources.st_makereview_review, d.Run());
+            }
+        }
+
+        [Fact]
+        public void ProjectsAreCreatedRefusedInTrialListedAfterRestartAndDeleted()
+        {
+            using (var d = new TestDevice(App))
+            {
+                Assert.Contains("#menuGrid", d.Run("screen"));
+                Assert.Contains("#newProjectGrid", d.Run("tap new project", "tap create", "screen"));
+                var output = d.Run("type edProjectName Receipts", "tap create", "screen");
+                Assert.Contains("#txtProjectName \"Receipts\"", output);
+                Assert.Contains("#txtCount \"0\"", output);
+                Assert.DoesNotContain("#menuGrid", output);
+                // The trial allows one project; its dialog offers the store.
+                Assert.Contains("[message] Trial: ", d.Run("appbar menu", "tap new project"));
+                Assert.Contains("[task] MarketplaceDetailTask", d.Run("answer " + AppResources.st_makereview_yes));
+                d.Device.Start();
+                Assert.Contains("TextBlock \"Receipts\"", d.Run("screen"));
+                Assert.Contains("[message]", d.Run("hold lbAllProjects 0 delete"));
+                d.Run("answer ok");
+                Assert.DoesNotContain("TextBlock \"Receipts\"", d.Run("screen"));
+                Assert.Empty(Directory.GetDirectories(Path.Combine(d.Store, "projects")));
+            }
+        }
+
+        [Fact]
+        public void PaidVersionRefusesAUsedProjectName()
+        {
+            using (var d = new TestDevice(App))
+            {
+                d.Run("tap new project", "type edProjectName Receipts", "tap create", "appbar menu");
+                TrialHelper._isTrial = false;
+                var output = d.Run("tap new project", "type edProjectName Receipts", "tap create");
+                Assert.Contains("[message]", output);
+                d.Run("answer ok", "type edProjectName Letters", "tap create");
+                Assert.Equal(2, Directory.GetDirectories(Path.Combine(d.Store, "projects")).Length);
+            }
+        }
+
+        [Fact]
+        public void AboutPageShowsTheVersionAndItsLinksOpenTasks()
+        {
+            using (var d = new TestDevice(App))
+            {
+                d.Run("tap new project", "type edProjectName Receipts", "tap create");
+                var output = d.Run("appbar about", "screen", "tap More apps", "tap Follow us", "tap Contact support", "tap Rate this app");
+                Assert.Contains("[page] /AboutBox.xaml", output);
+                Assert.Contains("#txtVersion \"Version 1.0.0.0\"", output);
+                foreach (var task in new[] { "MarketplaceSearchTask", "WebBrowserTask", "EmailComposeTask", "MarketplaceDetailTask" })
+                    Assert.Contains("[task] " + task, output);
+                Assert.Contains("[page] /bestp.xaml", d.Run("back", "appbar best practices"));
+                Assert.Contains("[page] /MainPage.xaml", d.Run("back"));
+            }
+        }
+
+        [Fact]
+        public void ConverterAndLocalizedStringsServeBindings()
+        {
+            var text = new TextBlock();
+            text.SetBinding(TextBlock.TextProperty, new Binding("LocalizedResources.st_about") { Source = new LocalizedStrings() });
+            Assert.Equal(AppResources.st_about, text.Text);
+            text.SetBinding(TextBlock.TextProperty, new Binding("fileSize") { Source = new SavedFileItem { fileSize = 1.5 }, Converter = new FileSizeToStringConverter() });
+            Assert.Equal(1.5.ToString(AppResources.st_mbFormat), text.Text);
+        }
+    }
+}
