@@ -30,6 +30,11 @@ namespace WindowsPhone.Device
 
         static Device()
         {
+            // The phone runs an app's background work at once; with the pool's few threads up front, work that blocks
+            // waiting for other work (a worker waiting for its request stream) would wait for the pool to grow.
+            int workers, ports;
+            ThreadPool.GetMinThreads(out workers, out ports);
+            ThreadPool.SetMinThreads(Math.Max(workers, 32), Math.Max(ports, 32));
             // Requests the app starts over HTTP are counted, so that `wait` outlasts them.
             DiagnosticListener.AllListeners.Subscribe(new Observer<DiagnosticListener>(l =>
             {
@@ -282,6 +287,8 @@ namespace WindowsPhone.Device
             if (box == null) { PhoneHost.Print("[error] " + target.Name + " takes no text"); return; }
             FocusManager.SetFocus(box);
             box.SelectAll();
+            // Typing nothing clears the box, as deleting its text would.
+            if (text.Length == 0 && !box.IsReadOnly) box.SelectedText = "";
             foreach (var c in text)
             {
                 var down = new KeyEventArgs(KeyOf(c), c) { OriginalSource = box };
