@@ -579,11 +579,11 @@ namespace SkyDriveClient
 
                         // This callback runs on a background thread. The login handler is
                         // therefore raised through the dispatcher so subscribers can touch the UI.
-                        using (WebResponse response = webrequest.EndGetResponse(result))
+                        try
                         {
-                            using (Stream stre = response.GetResponseStream())
+                            using (WebResponse response = webrequest.EndGetResponse(result))
                             {
-                                try
+                                using (Stream stre = response.GetResponseStream())
                                 {
                                     DataContractJsonSerializer des = new DataContractJsonSerializer(typeof(ObjectClasses.WindowsLiveAuthorizationCode));
                                     ObjectClasses.WindowsLiveAuthorizationCode code = des.ReadObject(stre) as ObjectClasses.WindowsLiveAuthorizationCode;
@@ -603,19 +603,18 @@ namespace SkyDriveClient
                                         });
                                     }
                                 }
-                                catch (Exception dse)
-                                {
-                                    EventArgClasses.LoginResultEventArgs args = new EventArgClasses.LoginResultEventArgs(LoginResult.AccessDenied, dse.Message);
-                                    if (OnLoginComplete != null)
-                                    {
-                                        Deployment.Current.Dispatcher.BeginInvoke(() =>
-                                        {
-                                            OnLoginComplete(this, args);
-                                        });
-                                    }
-                                }
                             }
-
+                        }
+                        catch (Exception dse)
+                        {
+                            EventArgClasses.LoginResultEventArgs args = new EventArgClasses.LoginResultEventArgs(LoginResult.AccessDenied, dse.Message);
+                            if (OnLoginComplete != null)
+                            {
+                                Deployment.Current.Dispatcher.BeginInvoke(() =>
+                                {
+                                    OnLoginComplete(this, args);
+                                });
+                            }
                         }
                     }, request);
                     // The popup closes and the state returns to Idle right after the exchange

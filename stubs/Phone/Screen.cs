@@ -97,6 +97,7 @@ namespace WindowsPhone.Device
                     + (e is Control && !((Control)e).IsEnabled ? " (disabled)" : "")
                     + string.Format(CultureInfo.InvariantCulture, " [{0:0.#},{1:0.#} {2:0.#}x{3:0.#}]", p.X, p.Y, s.Width, s.Height));
             }
+            if (e is Popup) return;
             foreach (var c in e.VisualChildren) PrintTree(c, shown ? depth + 1 : depth);
         }
     }

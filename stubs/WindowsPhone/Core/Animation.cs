@@ -156,7 +156,7 @@ namespace System.Windows.Media.Animation
                 if (value == DependencyProperty.UnsetValue) continue;
                 var target = (DependencyObject)(t.GetValue(TargetProperty) ?? GetValue(TargetProperty));
                 var name = GetTargetName(t) ?? GetTargetName(this);
-                if (target == null && name != null && Scope != null) target = Scope.FindName(name) as DependencyObject;
+                if (target == null && name != null && Scope != null) target = FindTarget(Scope, name);
                 var path = GetTargetProperty(t) ?? GetTargetProperty(this);
                 if (target == null || path == null) continue;
                 DependencyProperty dp;
@@ -183,6 +183,24 @@ namespace System.Windows.Media.Animation
         public void Resume() { }
         public void SkipToFill() { }
 
+        /// <summary>The element of that name in the scope's name scope; elements named in code belong to
+        /// none, so a scope without one is searched below itself first.</summary>
+        static DependencyObject FindTarget(FrameworkElement scope, string name)
+        {
+            if (scope.NameScope == null)
+            {
+                var queue = new Queue<UIElement>();
+                queue.Enqueue(scope);
+                while (queue.Count > 0)
+                {
+                    var e = queue.Dequeue();
+                    if (e is FrameworkElement && ((FrameworkElement)e).Name == name) return e;
+                    foreach (var c in e.VisualChildren) queue.Enqueue(c);
+                }
+            }
+            return scope.FindName(name) as DependencyObject;
+        }
+
         /// <summary>Follows a path such as (UIElement.RenderTransform).(TranslateTransform.X) to its last object.</summary>
         internal static DependencyObject Resolve(DependencyObject target, PropertyPath path, out DependencyProperty dp)
         {
@@ -201,6 +219,8 @@ namespace System.Windows.Media.Animation
             for (int i = 0; i < segments.Count; i++)
             {
                 var s = segments[i].Trim('(', ')');
+                // Popup.IsOpen: an owner type and its property, written without parentheses.
+                if (i + 1 < segments.Count && !segments[i].StartsWith("(") && DependencyProperty.Find(obj.GetType(), s) == null) s += "." + segments[++i];
                 int dot = s.LastIndexOf('.');
                 string prop = dot < 0 ? s : s.Substring(dot + 1);
                 dp = DependencyProperty.Find(obj.GetType(), prop) ?? (dot < 0 ? null : XamlLoader.FindAttached(s.Substring(0, dot), prop));

@@ -155,6 +155,7 @@ namespace System.Windows
         internal void RaiseExit()
         {
             if (Exit != null) Exit(this, EventArgs.Empty);
+            System.IO.IsolatedStorage.IsolatedStorageSettings.SaveLoaded();
         }
 
         /// <summary>Builds the embedded XAML named by the uri onto the given object.</summary>

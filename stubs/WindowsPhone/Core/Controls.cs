@@ -19,13 +19,15 @@ namespace System.Windows
         public IList<ResourceDictionary> MergedDictionaries { get { return _merged; } }
         public Uri Source { get; set; }
         public int Count { get { return _items.Count; } }
-        public void Add(object key, object value) { _items[key] = value; }
+        /// <summary>The element whose resources these are: the scope of the storyboards put here.</summary>
+        internal FrameworkElement Owner;
+        public void Add(object key, object value) { this[key] = value; }
         public bool Contains(object key) { return TryGet(key, out _); }
         public void Remove(object key) { _items.Remove(key); }
         public object this[object key]
         {
             get { object v; return TryGet(key, out v) ? v : null; }
-            set { _items[key] = value; }
+            set { _items[key] = value; var sb = value as Media.Animation.Storyboard; if (sb != null && sb.Scope == null) sb.Scope = Owner; }
         }
         internal bool TryGet(object key, out object value)
         {

@@ -162,7 +162,7 @@ namespace System.Windows
 
         public ResourceDictionary Resources
         {
-            get { return _resources ?? (_resources = new ResourceDictionary()); }
+            get { return _resources ?? (_resources = new ResourceDictionary { Owner = this }); }
             set { _resources = value; }
         }
 

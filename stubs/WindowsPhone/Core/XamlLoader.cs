@@ -270,6 +270,7 @@ namespace System.Windows
             if (name != null)
             {
                 if (obj is FrameworkElement) ((FrameworkElement)obj).Name = name;
+                else { var np = type.GetProperty("Name"); if (np != null && np.CanWrite && np.PropertyType == typeof(string)) np.SetValue(obj, name); }
                 var owner = ctx.NameScopeOwner;
                 if (owner != null) owner.RegisterName(name, obj);
             }
@@ -306,7 +307,7 @@ namespace System.Windows
                     {
                         var dp = DependencyProperty.Find(owner, prop);
                         var items = child.Elements().Select(c => Create(c, ctx)).ToList();
-                        if (dp != null && items.Count == 1 && !(items[0] is IList && dp.PropertyType == typeof(IList)))
+                        if (dp != null && items.Count == 1 && dp.PropertyType.IsInstanceOfType(items[0]) && !(items[0] is IList && dp.PropertyType == typeof(IList)))
                             ((DependencyObject)obj).SetValue(dp, items[0]);
                         else if (dp != null)
                         {
@@ -422,7 +423,8 @@ namespace System.Windows
             bool quote = false;
             for (int i = 0; i < s.Length; i++)
             {
-                if (s[i] == '\'') quote = !quote;
+                if (s[i] == '\\') i++;
+                else if (s[i] == '\'') quote = !quote;
                 else if (!quote && s[i] == '{') depth++;
                 else if (!quote && s[i] == '}') depth--;
                 else if (!quote && depth == 0 && s[i] == ',') { parts.Add(s.Substring(start, i - start).Trim()); start = i + 1; }
@@ -463,9 +465,12 @@ namespace System.Windows
                             if (eq < 0 || a.StartsWith("{")) { b.Path = new PropertyPath(a); continue; }
                             var k = a.Substring(0, eq).Trim();
                             var v = a.Substring(eq + 1).Trim().Trim('\'');
+                            // A backslash in a markup extension takes the next character as it is (\{ \} \, \').
+                            bool ext = v.StartsWith("{");
+                            if (!ext) v = System.Text.RegularExpressions.Regex.Replace(v, @"\\(.)", "$1");
                             var pi = typeof(Binding).GetProperty(k);
                             if (pi == null) continue;
-                            pi.SetValue(b, v.StartsWith("{") ? MarkupExtension(v, pi.PropertyType, e, ctx) : pi.PropertyType == typeof(object) ? v : XamlValue.Convert(v, pi.PropertyType, s => TypeOf(e, s)));
+                            pi.SetValue(b, ext ? MarkupExtension(v, pi.PropertyType, e, ctx) : pi.PropertyType == typeof(object) ? v : XamlValue.Convert(v, pi.PropertyType, s => TypeOf(e, s)));
                         }
                         return b;
                     }

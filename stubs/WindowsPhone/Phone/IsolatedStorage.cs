@@ -149,6 +149,9 @@ namespace System.IO.IsolatedStorage
         /// <summary>The device drops the cached settings when it starts an app.</summary>
         internal static void Reset() { _app = null; }
 
+        /// <summary>The phone saves the settings an app has loaded when the app exits.</summary>
+        internal static void SaveLoaded() { if (_app != null) _app.Save(); }
+
         public void Save()
         {
             Directory.CreateDirectory(_store);

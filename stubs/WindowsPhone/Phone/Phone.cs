@@ -83,7 +83,7 @@ namespace Microsoft.Phone.Controls
 
     public class ObscuredEventArgs : EventArgs { public bool IsLocked { get; internal set; } }
 
-    public class PhoneApplicationFrame : ContentControl
+    public partial class PhoneApplicationFrame : ContentControl
     {
         readonly Stack<KeyValuePair<Uri, PhoneApplicationPage>> _back = new Stack<KeyValuePair<Uri, PhoneApplicationPage>>();
         readonly NavigationService _service;
@@ -209,7 +209,8 @@ namespace Microsoft.Phone.Controls
         {
             var page = Content as PhoneApplicationPage;
             var e = new CancelEventArgs();
-            if (page != null) page.RaiseBackKeyPress(e);
+            if (BackKeyPress != null) BackKeyPress(this, e);
+            if (!e.Cancel && page != null) page.RaiseBackKeyPress(e);
             if (e.Cancel) return true;
             if (!CanGoBack) return false;
             GoBack();
