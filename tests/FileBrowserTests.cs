@@ -36,6 +36,13 @@ namespace Tests
             return d;
         }
 
+        /// <summary>Fails plainly when the stand-in Live server does not answer with a certificate this process trusts.</summary>
+        static void NeedServer()
+        {
+            try { using (var http = new HttpClient()) http.GetStringAsync("https://oauth.live.com/desktop").Wait(); }
+            catch (Exception ex) { Assert.Fail("No stand-in Live server (" + ex.GetBaseException().Message + "): run the tests after eval \"$(stubs/LiveServer/start.sh)\"."); }
+        }
+
         /// <summary>Writes a PDF of that size, with a name no other test uses, into the store's `saved` folder.</summary>
         static string Save(TestDevice d, int size)
         {
@@ -148,6 +155,7 @@ namespace Tests
         [Fact]
         public void UploadSignsInFirstShowsProgressAndStoresTheSameBytes()
         {
+            NeedServer();
             string[] n;
             using (var d = Browser(null, out n, 200000))
             {
@@ -181,6 +189,7 @@ namespace Tests
         [Fact]
         public void RefusedUploadShowsTheServersError()
         {
+            NeedServer();
             string[] n;
             // A token the server never issued: the app counts as signed in, the server answers 401.
             using (var d = Browser(() => IsolatedStorageSettings.ApplicationSettings[TokenKey] = new LiveUserToken("revoked", "3600", "", ""), out n, 1000))
@@ -197,6 +206,7 @@ namespace Tests
         [Fact]
         public void BackOrCancelDuringUploadCancelsIt()
         {
+            NeedServer();
             string[] n;
             using (var d = Browser(null, out n, 1 << 20))
             {
@@ -228,6 +238,7 @@ namespace Tests
         [Fact]
         public void PaidVersionSharesTheLinkByEmail()
         {
+            NeedServer();
             string[] n;
             // Set by code in tests/ alone: the store answers trial.
             using (var d = Browser(() => ScanToPDF.Classes.TrialHelper._isTrial = false, out n, 5000))
@@ -253,6 +264,7 @@ namespace Tests
         [Fact]
         public void LogOutDisablesTheItemAndTheNextUploadSignsInAgain()
         {
+            NeedServer();
             string[] n;
             using (var d = Browser(null, out n, 1000))
             {
