@@ -23,7 +23,6 @@ namespace Tests
     public class FileBrowserTests
     {
         const string Api = "https://apis.live.net/v5.0/";
-        const string TokenKey = "DrariFen.SkyDriveClient.UserToken";
 
         /// <summary>The app on a fresh device with saved PDFs of these sizes, opened on the file browser after the setup.</summary>
         static TestDevice Browser(Action setup, out string[] names, params int[] sizes)
@@ -34,13 +33,6 @@ namespace Tests
             d.Run("tap new project", "type edProjectName p", "tap create");
             Assert.Contains("[page] /FileBrowser.xaml", d.Run("appbar browse"));
             return d;
-        }
-
-        /// <summary>Fails plainly when the stand-in Live server does not answer with a certificate this process trusts.</summary>
-        static void NeedServer()
-        {
-            try { using (var http = new HttpClient()) http.GetStringAsync("https://oauth.live.com/desktop").Wait(); }
-            catch (Exception ex) { Assert.Fail("No stand-in Live server (" + ex.GetBaseException().Message + "): run the tests after eval \"$(stubs/LiveServer/start.sh)\"."); }
         }
 
         /// <summary>Writes a PDF of that size, with a name no other test uses, into the store's `saved` folder.</summary>
@@ -81,7 +73,7 @@ namespace Tests
         /// <summary>The bytes the server holds under that name in the root folder, or null; asked with the app's token.</summary>
         static byte[] Stored(string name)
         {
-            var token = ((LiveUserToken)IsolatedStorageSettings.ApplicationSettings[TokenKey]).Token;
+            var token = ((LiveUserToken)IsolatedStorageSettings.ApplicationSettings[SkyDriveClientTests.TokenKey]).Token;
             using (var http = new HttpClient())
             {
                 var list = JsonDocument.Parse(http.GetStringAsync(Api + "me/skydrive/files?access_token=" + token).Result);
@@ -155,7 +147,7 @@ namespace Tests
         [Fact]
         public void UploadSignsInFirstShowsProgressAndStoresTheSameBytes()
         {
-            NeedServer();
+            SkyDriveClientTests.NeedServer();
             string[] n;
             using (var d = Browser(null, out n, 200000))
             {
@@ -189,10 +181,10 @@ namespace Tests
         [Fact]
         public void RefusedUploadShowsTheServersError()
         {
-            NeedServer();
+            SkyDriveClientTests.NeedServer();
             string[] n;
             // A token the server never issued: the app counts as signed in, the server answers 401.
-            using (var d = Browser(() => IsolatedStorageSettings.ApplicationSettings[TokenKey] = new LiveUserToken("revoked", "3600", "", ""), out n, 1000))
+            using (var d = Browser(() => IsolatedStorageSettings.ApplicationSettings[SkyDriveClientTests.TokenKey] = new LiveUserToken("revoked", "3600", "", ""), out n, 1000))
             {
                 Assert.False(SignInShown(d, "hold lbFiles 0 upload"));
                 Assert.Contains("#shareGrid", d.Run("screen"));
@@ -206,7 +198,7 @@ namespace Tests
         [Fact]
         public void BackOrCancelDuringUploadCancelsIt()
         {
-            NeedServer();
+            SkyDriveClientTests.NeedServer();
             string[] n;
             using (var d = Browser(null, out n, 1 << 20))
             {
@@ -238,7 +230,7 @@ namespace Tests
         [Fact]
         public void PaidVersionSharesTheLinkByEmail()
         {
-            NeedServer();
+            SkyDriveClientTests.NeedServer();
             string[] n;
             // Set by code in tests/ alone: the store answers trial.
             using (var d = Browser(() => ScanToPDF.Classes.TrialHelper._isTrial = false, out n, 5000))
@@ -264,7 +256,7 @@ namespace Tests
         [Fact]
         public void LogOutDisablesTheItemAndTheNextUploadSignsInAgain()
         {
-            NeedServer();
+            SkyDriveClientTests.NeedServer();
             string[] n;
             using (var d = Browser(null, out n, 1000))
             {
@@ -272,12 +264,12 @@ namespace Tests
                 Assert.Contains("[message] : Done. [OK]", d.Run("appbar log out"));
                 Assert.Contains("log out (disabled)", d.Run("answer OK", "screen"));
                 Assert.Contains("[error] log out is disabled", d.Run("appbar log out"));
-                Assert.False(IsolatedStorageSettings.ApplicationSettings.Contains(TokenKey));
+                Assert.False(IsolatedStorageSettings.ApplicationSettings.Contains(SkyDriveClientTests.TokenKey));
 
                 Assert.True(SignInShown(d, "hold lbFiles 0 upload", "wait"));
                 Assert.Contains("#shareGrid", d.Run("screen"));
                 Assert.Contains("[appbar]  | log out\n", d.Run("tap btnCancel", "screen").Replace("\r", ""));
-                Assert.True(IsolatedStorageSettings.ApplicationSettings.Contains(TokenKey));
+                Assert.True(IsolatedStorageSettings.ApplicationSettings.Contains(SkyDriveClientTests.TokenKey));
             }
         }
     }

@@ -18,7 +18,7 @@ namespace Tests
     public class SkyDriveClientTests
     {
         const string Root = "me/skydrive";
-        const string TokenKey = "DrariFen.SkyDriveClient.UserToken";
+        internal const string TokenKey = "DrariFen.SkyDriveClient.UserToken";
 
         /// <summary>The example app on the device, and a client whose handlers log what they receive.</summary>
         sealed class Live : IDisposable
@@ -31,7 +31,7 @@ namespace Tests
 
             public Live(bool signIn = true)
             {
-                Assert.True(ServerError.Value == null, "No stand-in Live server (" + ServerError.Value + "): run the tests after eval \"$(stubs/LiveServer/start.sh)\".");
+                NeedServer();
                 D = new TestDevice(typeof(SkyDriveExample.App).Assembly);
                 D.Device.Post(() => C = NewClient());
                 if (signIn) Assert.Equal("login Logged", Call("login", c => c.LoginAsync(Themes.dark)));
@@ -105,6 +105,12 @@ namespace Tests
                 p.StandardOutput.ReadToEnd();
             return Answers();
         });
+
+        /// <summary>Fails plainly when the stand-in Live server does not answer with a certificate this process trusts.</summary>
+        internal static void NeedServer()
+        {
+            Assert.True(ServerError.Value == null, "No stand-in Live server (" + ServerError.Value + "): run the tests after eval \"$(stubs/LiveServer/start.sh)\".");
+        }
 
         static string Answers()
         {

@@ -44,35 +44,22 @@ namespace SkyDriveClient.EventArgClasses
         }
     }
 
-    public class CreateFolderEventArgs : EventArgs
+    public class CreateFolderEventArgs : StandardOperationArgs
     {
-        public OperationResult Result;
-        public Object State;
-        public String Error;
-
-        public CreateFolderEventArgs(OperationResult result, Object state, String error)
+        public CreateFolderEventArgs(OperationResult result, Object state, String error) : base(result, error, state)
         {
-            Result = result;
-            State = state;
-            Error = error;
         }
     }
 
-    public class DownloadFileEnevtAgrs : EventArgs
+    public class DownloadFileEnevtAgrs : StandardOperationArgs
     {
-        public OperationResult Result;
-        public Object State;
-        public String Error;
         /// <summary>
         /// The open response stream, null on error or cancel. It must be read during the event.
         /// </summary>
         public Stream FileStream;
 
-        public DownloadFileEnevtAgrs(OperationResult result, Object state, String error, Stream fileStream)
+        public DownloadFileEnevtAgrs(OperationResult result, Object state, String error, Stream fileStream) : base(result, error, state)
         {
-            Result = result;
-            State = state;
-            Error = error;
             FileStream = fileStream;
         }
     }

@@ -240,14 +240,12 @@ namespace WindowsPhone.Device
                         break;
                     }
                 case "back":
-                    if (OpenContextMenuClosed()) break;
+                    if (ContextMenuSupport.CloseOpen()) break;
                     if (frame == null || !frame.BackKey()) ThreadPool.QueueUserWorkItem(_ => Quit());
                     break;
                 default: PhoneHost.Print("[error] unknown command " + cmd); break;
             }
         }
-
-        static bool OpenContextMenuClosed() { return ContextMenuSupport.CloseOpen(); }
 
         /// <summary>The element on screen with that x:Name, or the button, link or menu item with that text.</summary>
         static FrameworkElement Find(string target)

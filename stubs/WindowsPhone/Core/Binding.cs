@@ -196,23 +196,12 @@ namespace System.Windows.Data
                 else
                 {
                     var pi = _leafOwner.GetType().GetProperty(_leafName);
-                    if (pi != null && pi.CanWrite) pi.SetValue(_leafOwner, DependencyObject.Coerce(new DependencyPropertyShim(pi.PropertyType).Dp, value));
+                    if (pi != null && pi.CanWrite) pi.SetValue(_leafOwner, DependencyObject.Coerce(pi.PropertyType, value));
                 }
             }
             finally { Updating = false; }
         }
 
         public void UpdateSource() { UpdateSource(Target.GetValue(TargetProperty)); }
-
-        sealed class DependencyPropertyShim
-        {
-            static readonly Dictionary<Type, DependencyProperty> Cache = new Dictionary<Type, DependencyProperty>();
-            public readonly DependencyProperty Dp;
-            public DependencyPropertyShim(Type t)
-            {
-                lock (Cache)
-                    if (!Cache.TryGetValue(t, out Dp)) Cache[t] = Dp = DependencyProperty.Register("Shim", t, typeof(DependencyPropertyShim), null);
-            }
-        }
     }
 }

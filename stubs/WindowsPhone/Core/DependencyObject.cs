@@ -144,11 +144,11 @@ namespace System.Windows
         public void SetValue(DependencyProperty dp, object value)
         {
             BindingExpression be;
-            if (_bindings.TryGetValue(dp, out be))
+            if (_bindings.TryGetValue(dp, out be) && !be.Updating)
             {
-                if (be.Updating) { }
-                else if (be.ParentBinding.Mode == BindingMode.TwoWay) { Change(dp, () => _local[dp] = value); be.UpdateSource(value); return; }
-                else { _bindings.Remove(dp); be.Detach(); }
+                if (be.ParentBinding.Mode == BindingMode.TwoWay) { Change(dp, () => _local[dp] = value); be.UpdateSource(value); return; }
+                _bindings.Remove(dp);
+                be.Detach();
             }
             Change(dp, () => _local[dp] = Coerce(dp, value));
         }
@@ -160,10 +160,13 @@ namespace System.Windows
             Change(dp, () => _local.Remove(dp));
         }
 
-        internal static object Coerce(DependencyProperty dp, object value)
+        internal static object Coerce(DependencyProperty dp, object value) { return Coerce(dp.PropertyType, value); }
+
+        /// <summary>The value as the type: enums and numbers converted, strings read as XAML would.</summary>
+        internal static object Coerce(Type type, object value)
         {
-            if (value == null || dp.PropertyType.IsInstanceOfType(value) || value == DependencyProperty.UnsetValue) return value;
-            var target = Nullable.GetUnderlyingType(dp.PropertyType) ?? dp.PropertyType;
+            if (value == null || type.IsInstanceOfType(value) || value == DependencyProperty.UnsetValue) return value;
+            var target = Nullable.GetUnderlyingType(type) ?? type;
             try
             {
                 if (target.IsEnum && value is string) return Enum.Parse(target, (string)value, true);
