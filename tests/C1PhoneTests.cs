@@ -71,9 +71,9 @@ namespace Tests
             s = d.Run("tap Decrease", "screen");
             Assert.Contains("#txtValue \"value 99\"", s);
             Assert.DoesNotContain("#InvalidBorder", d.Run("type Number 20", "screen"));
-            // Read-only: typing is refused and the buttons are off.
+            // Read-only: typing or clearing is refused and the buttons are off.
             Ui(() => Number.IsReadOnly = true);
-            s = d.Run("type Number 7", "screen");
+            s = d.Run("type Number 7", "type Number", "tap txtColor", "screen");
             Assert.Contains("#Text \"20.00\"", s);
             Assert.Contains("#Increase \"+\" (disabled)", s);
         }
@@ -144,6 +144,8 @@ namespace Tests
             s = d.Run("select HoursList 9", "select MinutesList 5", "tap OK", "screen");
             Assert.Contains("#DateLabel \"03/15/2011\"", s);
             Assert.Contains("#TimeLabel \"09:05\"", s);
+            // February: 31 then 30 both give the 28th, and the day list follows, so March keeps the 28th.
+            Assert.Contains("#DateLabel \"03/28/2011\"", d.Run("tap DateLabel", "select MonthsList 1", "select DaysList 30", "select DaysList 29", "select MonthsList 2", "tap OK", "screen"));
         }
 
         [Fact]

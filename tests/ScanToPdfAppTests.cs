@@ -1,7 +1,8 @@
 using System.IO;
 using System.Linq;
 using System.Windows.Controls;
-using System.Windows.Data;
+using System.Windows;
+using Microsoft.Phone.Controls;
 using ScanToPDF;
 using ScanToPDF.Classes;
 using ScanToPDF.Converters;
@@ -82,6 +83,8 @@ namespace Tests
                 Assert.Contains("[message]", output);
                 d.Run("answer ok", "type edProjectName Letters", "tap create");
                 Assert.Equal(2, Directory.GetDirectories(Path.Combine(d.Store, "projects")).Length);
+                // Back on the open project closes the app; quit right after finds it closing and ends quietly.
+                Assert.Contains("[app] closed", d.Run("back", "quit"));
             }
         }
 
@@ -104,11 +107,16 @@ namespace Tests
         [Fact]
         public void ConverterAndLocalizedStringsServeBindings()
         {
-            var text = new TextBlock();
-            text.SetBinding(TextBlock.TextProperty, new Binding("LocalizedResources.st_about") { Source = new LocalizedStrings() });
-            Assert.Equal(AppResources.st_about, text.Text);
-            text.SetBinding(TextBlock.TextProperty, new Binding("fileSize") { Source = new SavedFileItem { fileSize = 1.5 }, Converter = new FileSizeToStringConverter() });
-            Assert.Equal(1.5.ToString(AppResources.st_mbFormat), text.Text);
+            using (var d = new TestDevice(App))
+            {
+                var output = d.Run("tap new project", "type edProjectName A", "tap create", "appbar best practices", "screen");
+                Assert.Contains("#PageTitle \"" + AppResources.st_menubestp + "\"", output);
+                Assert.Contains("#txtBest \"" + AppResources.st_help_b + "\"", output);
+                File.WriteAllBytes(Path.Combine(d.Store, "saved", "a.pdf"), new byte[15000]);
+                d.Run("back", "appbar browse");
+                var size = WindowsPhone.Device.Screen.Descendants((UIElement)PhoneApplicationFrame.Current.Content).OfType<TextBlock>().Single(t => t.Text == "0.01 MB" && t.Name != "txtTotal");
+                Assert.IsType<FileSizeToStringConverter>(size.GetBindingExpression(TextBlock.TextProperty).ParentBinding.Converter);
+            }
         }
     }
 }

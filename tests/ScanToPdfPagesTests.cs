@@ -193,8 +193,9 @@ namespace Tests
             var d = new TestDevice(ScanToPdfAppTests.App, false);
             var items = Path.Combine(d.Store, "items");
             Directory.CreateDirectory(items);
-            File.WriteAllBytes(Path.Combine(items, "1.jpg"), ScanToPdfAppTests.Jpeg(600, 800));
-            File.WriteAllBytes(Path.Combine(items, "2.jpg"), ScanToPdfAppTests.Jpeg(1000, 700));
+            // Page 2 before page 10, though the store lists 10.jpg first.
+            File.WriteAllBytes(Path.Combine(items, "2.jpg"), ScanToPdfAppTests.Jpeg(600, 800));
+            File.WriteAllBytes(Path.Combine(items, "10.jpg"), ScanToPdfAppTests.Jpeg(1000, 700));
             d.Device.Start();
             d.Run("select lbAllProjects 0", "tap open project");
             return d;
@@ -238,7 +239,7 @@ namespace Tests
                 d.Device.Post(() =>
                 {
                     var project = new ProjectItem { ProjectName = "Old Project", ProjectFolder = "1" };
-                    var pages = new ObservableCollection<PageItemClass>(new[] { 1, 2 }.Select(i => new PageItemClass("1") { FileName = i + ".jpg", IndexID = i }));
+                    var pages = new ObservableCollection<PageItemClass>(new[] { 2, 10 }.Select(i => new PageItemClass("1") { FileName = i + ".jpg", IndexID = i }));
                     new SavePdf().SaveProject(new ProgressIndicator(), "Own.pdf", "Own", pages, project);
                 });
                 Assert.Contains("[message] : " + AppResources.st_filesaved, d.Run("answer ok"));

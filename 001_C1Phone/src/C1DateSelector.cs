@@ -188,6 +188,8 @@ namespace C1.Phone
                 int month = this._elementMonthsList.SelectedIndex + 1;
                 int day = Math.Min(this._elementDaysList.SelectedIndex + 1, DateTime.DaysInMonth(year, month));
                 this.SelectedDate = new DateTime(year, month, day).Add(this.SelectedDate.TimeOfDay);
+                // A clamped day that leaves the date as it was raises no change, so the lists are put back here.
+                this.UpdateSelectionInLists();
             }
         }
     }

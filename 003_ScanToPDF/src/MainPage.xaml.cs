@@ -155,6 +155,7 @@ namespace ScanToPDF
                         };
                         _projectPages.Add(pageItem);
                     }
+                    _projectPages = new ObservableCollection<PageItemClass>(_projectPages.OrderBy(p => p.IndexID));
                     
                 }
                 this.lbPages.ItemsSource = _projectPages;

@@ -26,6 +26,8 @@ namespace WindowsPhone.Device
         readonly Assembly _app;
         Thread _ui;
         Dispatcher _dispatcher;
+        // Back on the first page closes the app once the command is done, before the next one is read.
+        bool _closing;
         static int _httpPending;
 
         static Device()
@@ -120,6 +122,7 @@ namespace WindowsPhone.Device
             _dispatcher.Stop();
             _ui.Join(5000);
             _ui = null;
+            _closing = false;
         }
 
         public void Dispose() { Quit(); }
@@ -198,6 +201,7 @@ namespace WindowsPhone.Device
             }
             if (!IsRunning) { PhoneHost.Print("[error] the app is not running"); return; }
             Post(() => Do(cmd, rest));
+            if (_closing) Quit();
         }
 
         void Do(string cmd, string rest)
@@ -241,7 +245,7 @@ namespace WindowsPhone.Device
                     }
                 case "back":
                     if (ContextMenuSupport.CloseOpen()) break;
-                    if (frame == null || !frame.BackKey()) ThreadPool.QueueUserWorkItem(_ => Quit());
+                    if (frame == null || !frame.BackKey()) _closing = true;
                     break;
                 default: PhoneHost.Print("[error] unknown command " + cmd); break;
             }
