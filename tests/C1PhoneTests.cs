@@ -72,9 +72,8 @@ namespace Tests
             Assert.Contains("#txtValue \"value 99\"", s);
             Assert.DoesNotContain("#InvalidBorder", d.Run("type Number 20", "screen"));
             // Read-only: typing or clearing is refused and the buttons are off.
-            Ui(() => Number.IsReadOnly = true);
-            s = d.Run("type Number 7", "type Number", "tap txtColor", "screen");
-            Assert.Contains("#Text \"20.00\"", s);
+            s = d.Run("type Fixed 12", "type Fixed", "tap txtColor", "screen");
+            Assert.Contains("#Fixed \"7\"", s);
             Assert.Contains("#Increase \"+\" (disabled)", s);
         }
 

@@ -25,7 +25,7 @@ namespace Tests
         const string Api = "https://apis.live.net/v5.0/";
 
         /// <summary>The app on a fresh device with saved PDFs of these sizes, opened on the file browser after the setup.</summary>
-        static TestDevice Browser(Action setup, out string[] names, params int[] sizes)
+        internal static TestDevice Browser(Action setup, out string[] names, params int[] sizes)
         {
             var d = new TestDevice(typeof(ScanToPDF.App).Assembly);
             if (setup != null) setup();

@@ -1,12 +1,11 @@
 using System.IO;
 using System.Linq;
 using System.Windows.Controls;
-using System.Windows;
-using Microsoft.Phone.Controls;
 using ScanToPDF;
 using ScanToPDF.Classes;
 using ScanToPDF.Converters;
 using StbImageWriteSharp;
+using WindowsPhone.Device;
 using Xunit;
 
 namespace Tests
@@ -99,7 +98,7 @@ namespace Tests
                 Assert.Contains("#txtVersion \"Version 1.0.0.0\"", output);
                 foreach (var task in new[] { "MarketplaceSearchTask", "WebBrowserTask", "EmailComposeTask", "MarketplaceDetailTask" })
                     Assert.Contains("[task] " + task, output);
-                Assert.Contains("[page] /bestp.xaml", d.Run("back", "appbar best practices"));
+                Assert.Contains("#PageTitle \"" + AppResources.st_menubestp, d.Run("back", "appbar best practices", "screen"));
                 Assert.Contains("[page] /MainPage.xaml", d.Run("back"));
             }
         }
@@ -107,15 +106,11 @@ namespace Tests
         [Fact]
         public void ConverterAndLocalizedStringsServeBindings()
         {
-            using (var d = new TestDevice(App))
+            using (var d = FileBrowserTests.Browser(null, out _, 15000))
             {
-                var output = d.Run("tap new project", "type edProjectName A", "tap create", "appbar best practices", "screen");
-                Assert.Contains("#PageTitle \"" + AppResources.st_menubestp + "\"", output);
-                Assert.Contains("#txtBest \"" + AppResources.st_help_b + "\"", output);
-                File.WriteAllBytes(Path.Combine(d.Store, "saved", "a.pdf"), new byte[15000]);
-                d.Run("back", "appbar browse");
-                var size = WindowsPhone.Device.Screen.Descendants((UIElement)PhoneApplicationFrame.Current.Content).OfType<TextBlock>().Single(t => t.Text == "0.01 MB" && t.Name != "txtTotal");
-                Assert.IsType<FileSizeToStringConverter>(size.GetBindingExpression(TextBlock.TextProperty).ParentBinding.Converter);
+                Assert.IsType<FileSizeToStringConverter>(Screen.Roots().SelectMany(Screen.Descendants).OfType<TextBlock>().First(t => t.Text == "0.01 MB")
+                    .GetBindingExpression(TextBlock.TextProperty).ParentBinding.Converter);
+                Assert.Contains("#txtBest \"" + AppResources.st_help_b, d.Run("back", "appbar best practices", "screen"));
             }
         }
     }
