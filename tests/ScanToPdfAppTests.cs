@@ -64,10 +64,18 @@ namespace Tests
                 Assert.Contains("[task] MarketplaceDetailTask", d.Run("answer " + AppResources.st_makereview_yes));
                 d.Device.Start();
                 Assert.Contains("TextBlock \"Receipts\"", d.Run("screen"));
-                Assert.Contains("[message]", d.Run("hold lbAllProjects 0 delete"));
+                // A page name without a number fails the load with a message, and the menu stays.
+                var page = Path.Combine(d.Store, "projects", "1", "x.jpg");
+                File.WriteAllBytes(page, Jpeg(30, 40));
+                Assert.Contains("[message] : " + AppResources.st_unablecreatepr, d.Run("select lbAllProjects 0", "tap open project"));
+                Assert.DoesNotContain("[error]", d.Run("answer ok", "screen"));
+                File.Delete(page);
+                Assert.Contains("[message]", d.Run("tap open project", "appbar menu", "hold lbAllProjects 0 delete"));
                 d.Run("answer ok");
                 Assert.DoesNotContain("TextBlock \"Receipts\"", d.Run("screen"));
                 Assert.Empty(Directory.GetDirectories(Path.Combine(d.Store, "projects")));
+                // The open project is gone, so Back closes the app.
+                Assert.Contains("[app] closed", d.Run("back"));
             }
         }
 

@@ -246,6 +246,9 @@ namespace Tests
                 var pdf = Path.Combine(d.Store, "saved", "Own.pdf");
                 Assert.EndsWith("%%EOF", File.ReadAllText(pdf).TrimEnd());
                 AssertPortraitThenLandscape(pdf);
+                // The embedded JPEG ends at its end marker, with nothing after it.
+                using (var doc = PdfReader.Open(pdf, PdfDocumentOpenMode.Import))
+                    Assert.Equal(new byte[] { 0xFF, 0xD9 }, doc.Pages[0].Resources.Elements.GetDictionary("/XObject").Elements.GetDictionary("/I2").Stream.Value.TakeLast(2));
             }
         }
 

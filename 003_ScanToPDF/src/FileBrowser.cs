@@ -347,9 +347,12 @@ namespace ScanToPDF
                         PhoneApplicationService.Current.UserIdleDetectionMode = IdleDetectionMode.Disabled;
                         client.UploadFileAsync("me/skydrive", _fileToUpload, ms, true, null);
                     }
-                    catch
+                    catch (Exception ex)
                     {
                         PhoneApplicationService.Current.UserIdleDetectionMode = IdleDetectionMode.Enabled;
+                        ms.Close();
+                        HideProgress();
+                        MessageBox.Show(AppResources.st_errorUpload + Environment.NewLine + ex.Message);
                     }
             }
         }

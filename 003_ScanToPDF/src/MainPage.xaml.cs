@@ -172,8 +172,9 @@ namespace ScanToPDF
             progressBar.IsVisible = false;
             if (ret == true)
                 ImportSharedPicture();
-            // Runs after the catch too, when _project is null.
-            UpdateProjectDetail();
+            // Skipped after the catch, when no project is loaded.
+            if (_project != null)
+                UpdateProjectDetail();
 
             return ret;       
             
@@ -281,7 +282,8 @@ namespace ScanToPDF
                 if (_projectPages.Count > 0)
                     max = _projectPages.Cast<PageItemClass>().Select(node => node.IndexID).Max();
 
-                SaveNewItem(p.GetImage(),max+1);
+                using (var image = p.GetImage())
+                    SaveNewItem(image, max + 1);
                 p.Dispose();
 
             }
@@ -520,15 +522,16 @@ namespace ScanToPDF
                 try
                 {
                     // Only the full image is deleted; its .jpg.tn thumbnail stays in the folder.
-                    // If the delete throws, the page stays in the list and nothing is shown.
+                    // If the delete throws, the page stays in the list and the error is shown.
                     store.DeleteFile(
                             string.Format("projects\\" + _project.ProjectFolder + "\\{0}.jpg",
                             page.IndexID));
                     _projectPages.Remove(page);
                     UpdateProjectDetail();
                 }
-                catch
+                catch (Exception ex)
                 {
+                    MessageBox.Show(AppResources.st_unabledelete + ex.Message);
                 }
 
 
@@ -632,8 +635,8 @@ namespace ScanToPDF
             progressBar.Value = 0;
             progressBar.IsVisible = true;
 
-            // Deferred so the progress indicator can appear before the save runs; any failure is
-            // silently ignored.
+            // Deferred so the progress indicator can appear before the save runs; a failure is
+            // shown.
             Dispatcher.BeginInvoke(() =>
             {
                 try
@@ -655,8 +658,9 @@ namespace ScanToPDF
 
                     MessageBox.Show(AppResources.st_saved);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    MessageBox.Show(ex.Message);
                 }
 
 
@@ -714,6 +718,9 @@ namespace ScanToPDF
                 ListBoxItem item = lbAllProjects.ItemContainerGenerator.ContainerFromItem((sender as MenuItem).DataContext) as ListBoxItem;
                 ProjectItem project = item.DataContext as ProjectItem;
                 _projects.DeleteProject(project);
+                // The open project is gone, so none is loaded now.
+                if (_project != null && _project.ProjectFolder == project.ProjectFolder)
+                    _project = null;
                 // The list is unbound and rebound so it shows the freshly reloaded projects.
                 lbAllProjects.ItemsSource = null;
                 _projects.GetListOfProjects();

@@ -151,6 +151,8 @@ namespace ScanToPDF.Classes
                             ImageWidth = (int)(writable.PixelWidth * ratio);
                             ImageHeight = (int)(writable.PixelHeight * ratio);
                             tempBitmap = new BitmapImage() { CreateOptions = BitmapCreateOptions.None };
+                            // SaveJpeg leaves the position at the end; the decoder reads from the start.
+                            image.Seek(0, SeekOrigin.Begin);
                             tempBitmap.SetSource(image);
                             image.Close();
                         }

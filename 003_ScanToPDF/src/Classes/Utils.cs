@@ -65,7 +65,7 @@ namespace ScanToPDF.Classes
         public static bool IsFileNameValid(string filename)
         {
             bool _isValid = true;
-            if (filename.IndexOfAny(new char[] { '\\', '/', '?', '\"', '<', '>', '|' }) != -1)
+            if (filename.IndexOfAny(new char[] { '\\', '/', '?', '\"', '<', '>', '|', ':', '*' }) != -1)
             {
                 _isValid = false;
             }
@@ -92,7 +92,7 @@ namespace ScanToPDF.Classes
                 {
                     wbImage.SaveJpeg(ms, wbImage.PixelWidth, wbImage.PixelHeight, 0, 100);
 
-                    _result = ms.GetBuffer();
+                    _result = ms.ToArray();
                     width =wbImage.PixelWidth;
                     height = wbImage.PixelHeight;
 

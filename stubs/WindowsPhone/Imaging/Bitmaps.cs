@@ -18,11 +18,12 @@ namespace System.Windows.Media.Imaging
         public int PixelWidth { get; protected set; }
         public int PixelHeight { get; protected set; }
 
-        /// <summary>Decodes the whole stream, from its start, as JPEG or PNG.</summary>
+        /// <summary>Decodes the stream, from its current position, as JPEG or PNG.</summary>
         public void SetSource(Stream streamSource)
         {
-            if (streamSource.CanSeek) streamSource.Position = 0;
-            var image = ImageResult.FromStream(streamSource, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
+            var rest = new MemoryStream();
+            streamSource.CopyTo(rest);
+            var image = ImageResult.FromMemory(rest.ToArray(), StbImageSharp.ColorComponents.RedGreenBlueAlpha);
             var d = image.Data;
             var pixels = new int[image.Width * image.Height];
             for (int i = 0, j = 0; i < pixels.Length; i++, j += 4)
