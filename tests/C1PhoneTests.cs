@@ -194,6 +194,9 @@ namespace Tests
             Assert.Equal(15, Ui(() => h24._elementHoursList.SelectedIndex));
             Ui(() => { h24._elementHoursList.SelectedIndex = 21; h24._elementMinutesList.SelectedIndex = 7; });
             Assert.Equal(new TimeSpan(21, 7, 0), Ui(() => h24.SelectedTime));
+            // A culture changed after the template rebuilds the lists when the time next changes.
+            Ui(() => { CultureInfo.CurrentCulture = new CultureInfo("de-DE"); us.SelectedTime = new TimeSpan(15, 40, 0); });
+            Assert.Equal(new[] { 24, 15 }, Ui(() => new[] { us._elementHoursList.ItemsSource.Cast<object>().Count(), us._elementHoursList.SelectedIndex }));
         }
 
         [Fact]
@@ -209,6 +212,30 @@ namespace Tests
             Assert.Contains("#LayoutRoot [12,44 ", s);
             Assert.Contains("[screen] /MainPage.xaml", s);
             Assert.DoesNotContain("[popup]", d.Run("appbar popup", "tap close", "screen"));
+            // Closed and opened again within the flip-out, it stays open.
+            var sheet = (C1Popup)Named("Sheet");
+            d.Run("appbar popup");
+            Ui(() => { sheet.IsOpen = false; sheet.IsOpen = true; });
+            s = d.Run("screen");
+            Assert.DoesNotContain("[error]", s);
+            Assert.Contains("\"a popup over the page\"", s);
+            // Animation turned off and on again still flips the content.
+            Ui(() => { sheet.IsAnimationEnabled = false; sheet.IsAnimationEnabled = true; sheet.IsOpen = false; });
+            Assert.Equal(90, Ui(() => ((PlaneProjection)((UIElement)((FrameworkElement)sheet.Content).Parent).Projection).RotationX));
+        }
+
+        [Fact]
+        public void PopupLeftOpenOnAPageNavigatedAwayFromLetsBackLeaveTheOtherPage()
+        {
+            var sheet = (C1Popup)Named("Sheet");
+            d.Run("appbar popup");
+            Ui(() => PhoneApplicationFrame.Current.Navigate(new Uri("/MainPage.xaml", UriKind.Relative)));
+            var s = d.Run("back", "screen");
+            Assert.Contains("[page] /MainPage.xaml", s);
+            Assert.Contains("\"a popup over the page\"", s);
+            Assert.Contains("#LayoutRoot [12,44 ", d.Run("back", "screen"));
+            // Closed while the frame shows no page.
+            Ui(() => { sheet.IsOpen = true; PhoneApplicationFrame.Current.Content = new Grid(); sheet.IsOpen = false; });
         }
 
         [Fact]
@@ -229,6 +256,12 @@ namespace Tests
             square.Measure(new Size(90, 90));
             square.Arrange(new Rect(0, 0, 90, 90));
             Assert.Equal(new Size(30, 30), square.Children[4].RenderSize);
+            // Fixed Rows and Columns stay when collapsed children are many: 4 rows of 50 for 3 shown of 9.
+            var fixedGrid = new C1UniformGrid { Rows = 4, Columns = 2 };
+            for (int i = 0; i < 9; i++) fixedGrid.Children.Add(new Border { Visibility = i < 6 ? Visibility.Collapsed : Visibility.Visible });
+            fixedGrid.Measure(new Size(100, 200));
+            fixedGrid.Arrange(new Rect(0, 0, 100, 200));
+            Assert.Equal(new Size(50, 50), fixedGrid.Children[8].RenderSize);
             Assert.Throws<ArgumentException>(() => square.Rows = -1);
             Assert.Throws<ArgumentException>(() => square.FirstColumn = -2);
             Assert.Equal(0, square.Rows);

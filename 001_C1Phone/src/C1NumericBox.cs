@@ -1874,8 +1874,8 @@ namespace C1.Phone
 			bool zeroDigits = false;
 
 			bool seporatorCapacity = true;
-			// Free-form normalization: surplus leading zeros collapse to one, so "007" gives "7"
-			// and "00.5" gives "0.5".
+			// Free-form normalization: leading zeros collapse to one before the separator and go
+			// before another digit, so "007" gives "7", "-07" gives "-7" and "00.5" gives "0.5".
 			for (int i = 0; i < strVal.Length && seporatorCapacity != false; i++)
 			{
 				char c = strVal[i];
@@ -1887,10 +1887,18 @@ namespace C1.Phone
 						result.Append(c);
 						zeroDigits = true;
 					}
+					else if (!seporatorCapacity && zeroDigits)
+					{
+						result.Length--;
+					}
 				}
 				else
 				{
 					seporatorCapacity = c != _numberDecimalSeparator[0];
+					if (seporatorCapacity && !zeroDigits)
+					{
+						result.Append(c);
+					}
 				}
 				if (!seporatorCapacity)
 				{

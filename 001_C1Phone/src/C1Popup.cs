@@ -99,20 +99,33 @@ namespace C1.Phone
       };
 
       // If the control leaves the tree, the popup is taken out of the page panel so it does not
-      // stay on screen.
+      // stay on screen, and the back key is left to the page shown now.
       this.Unloaded += (a, b) =>
         {
           this.RemovePopup(this._parentPanel);
+          if (this.Frame != null)
+            this.Frame.BackKeyPress -= this.OnBackKeyPress;
+        };
+      // Back on the page, a popup still open is put back and takes the back key again.
+      this.Loaded += (a, b) =>
+        {
+          if (this.IsOpen && this._parentPanel != null && this._elementPopup.Parent == null)
+          {
+            this.AddPopup(this._parentPanel);
+            this.Frame.BackKeyPress += this.OnBackKeyPress;
+          }
         };
 
       _closeStoryboard = new Storyboard();
       this.InitAnimation(this._closeStoryboard, "Close");
 
       // Panel opacities come back and the popup is removed only when the flip-out ends, so the
-      // content stays visible for the whole animation.
+      // content stays visible for the whole animation; a popup opened again meanwhile stays.
       this._closeStoryboard.Completed += (a, b) =>
         {
           this.RestoreParentPanel();
+          if (this.IsOpen)
+            return;
           this.RemovePopup(this._parentPanel);
           this._parentPanel = null;
         };
@@ -120,10 +133,11 @@ namespace C1.Phone
       this.InitAnimation(this._openStoryboard, "Open");
 
       // The rest of the page is hidden only after the flip-in ends, so the page still shows behind
-      // the turning content.
+      // the turning content; not when the popup was closed again meanwhile.
       this._openStoryboard.Completed += (a, b) =>
         {
-          this.HideParentPanel();
+          if (this.IsOpen)
+            this.HideParentPanel();
         };
     }
 
@@ -198,7 +212,7 @@ namespace C1.Phone
 
     private void OnIsAnimationEnabledChanged(bool oldValue)
     {
-      this._elementContent.ClearValue(UIElement.ProjectionProperty);
+      this._elementContent.Projection = this.IsAnimationEnabled ? new PlaneProjection() : null;
     }
 
     private void Open()
@@ -308,7 +322,7 @@ namespace C1.Phone
         }
       }
       // Only put back when the same condition that hid the bar in Open holds here too.
-      if (this.Page.ApplicationBar != null && this.HideApplicationBarWhenOpen)
+      if (this.Page != null && this.Page.ApplicationBar != null && this.HideApplicationBarWhenOpen)
       {
         this.Page.ApplicationBar.IsVisible = this._savedApplicationBarIsVisible;
       }
@@ -614,7 +628,7 @@ namespace C1.Phone
 
     /// <summary>
     /// Change callback for IsAnimationEnabled; it passes the old value to the instance handler,
-    /// which clears the content's Projection.
+    /// which gives the content a fresh Projection when enabled and clears it when disabled.
     /// </summary>
     private static void OnIsAnimationEnabledPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {

@@ -62,10 +62,14 @@ namespace C1.Phone
 		{
 			// Rebuilds only when the culture object differs from the last one applied and the
 			// control is visible; a hidden selector picks up the change on a later Loaded or
-			// SelectedTime change.
+			// SelectedTime change. The lists are refilled first, as the hour count, the number
+			// formats and the AM/PM names follow the culture.
 			if (_isLoaded && _lastCulture != this.Culture && this.Visibility == System.Windows.Visibility.Visible)
 			{
 				_lastCulture = this.Culture;
+				this.UpdateHours();
+				this.UpdateMinutes();
+				this.UpdateAMPM();
 				this.OnAfterApplyTemplate();
 			}
 		}
@@ -250,6 +254,8 @@ namespace C1.Phone
 			// Set before the parts are fetched so the Initialize calls below run with _isLoaded
 			// true; it is cleared again if any required part is missing.
 			this._isLoaded = true;
+			// The group holds the lists of this template only.
+			this._lists.Clear();
 			this._elementHoursList = this.GetTemplateChild<C1LoopingList>(HoursListElementName, true, ref errors);
 			if (this._elementHoursList != null)
 			{

@@ -277,15 +277,15 @@ namespace C1.Phone
             
       int xaccum = 0;
       // Per-column share of the leftover width. Example: width 107 and 4 columns give cellWidth 26
-      // and a share of 0.75; dx runs 0.75, 1.5, 1.25, 1.0, so the widths are 26, 27, 27, 26 at
-      // offsets 0, 26, 53, 80, because only a running total above 1 earns the extra pixel.
+      // and a share of 0.75; dx runs 0.75, 1.5, 1.25, 1.0, so the widths are 26, 27, 27, 27 at
+      // offsets 0, 26, 53, 80, because a running total of 1 or more earns the extra pixel.
       var xaccumd = (arrangeSize.Width - _columns * cellWidth) / _columns;
       double dx = 0;
       for (int i = 0; i < _columns; i++)
       {
         dx += xaccumd;        
         var tempCol = new IntTuple { First = xaccum };
-        if (dx > 1)
+        if (dx >= 1)
         {
           tempCol.Second = cellWidth+1;
           dx--;
@@ -309,7 +309,7 @@ namespace C1.Phone
         dy += yaccumd;
 
         var tempRow = new IntTuple { First = yaccum };
-        if (dy > 1)
+        if (dy >= 1)
         {
           tempRow.Second = cellHeight+1;
           dy--;
@@ -383,10 +383,10 @@ namespace C1.Phone
 
       // If fixed Rows and Columns cannot hold every child after the FirstColumn offset, Rows is
       // dropped and recomputed from Columns. Example: Rows 2, Columns 3, FirstColumn 1 and 6
-      // children give 6 - 1 = 5 < 6, so rows become (6 + 1 + 2) / 3 = 3. This check counts
-      // collapsed children too.
+      // children give 6 - 1 = 5 < 6, so rows become (6 + 1 + 2) / 3 = 3. Collapsed children take
+      // no cell, so they are not counted.
       if (_rows > 0 && _columns > 0 &&
-        _rows * _columns - startColumn < childrenCount)
+        _rows * _columns - startColumn < nonCollapsedChildren)
       {
         _rows = 0;
       }
