@@ -191,6 +191,30 @@ namespace Tests
         }
 
         [Fact]
+        public void RenewWithARejectedRefreshTokenIsAccessDeniedOnTheUiThread()
+        {
+            using (var l = new Live())
+            {
+                bool? onUi = null;
+                l.C.OnLoginComplete += (s, e) => onUi = System.Windows.Deployment.Current.Dispatcher.CheckAccess();
+                l.C.UserToken.RefreshToken = "rejected";
+                Assert.StartsWith("login AccessDenied", l.Call("login", c => c.RenewToken(null)));
+                Assert.True(onUi);
+                Assert.False(PopupOpen);
+            }
+        }
+
+        [Fact]
+        public void RenewWhileAListingRunsOpensNoPopup()
+        {
+            using (var l = new Live())
+            {
+                Assert.Equal("files Done", l.Call("files", c => { c.GetFilesAsync(Root, null); c.RenewToken(null); }));
+                Assert.False(PopupOpen);
+            }
+        }
+
+        [Fact]
         public void K3_UploadReportsProgressAndTheFileId()
         {
             using (var l = new Live())

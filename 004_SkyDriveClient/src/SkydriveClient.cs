@@ -810,7 +810,7 @@ namespace SkyDriveClient
                     try
                     {
                         uploadRequest.Abort();
-                        stream.Close();
+                        if (stream != null) stream.Close();
                         UpdateError(e.Message, state);
                         return;
                     }
@@ -1040,7 +1040,8 @@ namespace SkyDriveClient
                     {
                         if (uploadFileArguments.AutoCloseStream)
                             uploadFileArguments.FileStream.Close();
-                        stream.Close();
+                        if (stream != null)
+                            stream.Close();
                         uploadRequest.Abort();
                         UploadError(exx.Message, uploadFileArguments.State);
                         return;
@@ -1267,13 +1268,12 @@ namespace SkyDriveClient
         /// <param name="state">Identifier</param>
         public void RenewToken(object state)
         {
-            // The refresh popup opens before the busy check. A call made while busy shows the
-            // popup and returns without a request.
-            ShowRefreshPage();
+            // A call made while busy returns without a popup or a request.
             if (_currentProcessType != CurrentProcessType.Idle)
             {
                 return;
             }
+            ShowRefreshPage();
             _currentProcessType = CurrentProcessType.RenewToken;
 
             Dictionary<string, string> ParameterDictionary = new Dictionary<string, string>();
@@ -1329,8 +1329,8 @@ namespace SkyDriveClient
 
         /// <summary>
         /// This runs on a background thread. The success path closes the popup through the
-        /// dispatcher, while the error path calls ClosePopup and the handler directly on this
-        /// thread.
+        /// dispatcher, and the error path, when a handler is set, closes it and raises the handler
+        /// through the dispatcher too.
         /// </summary>
         private void StartRenewTokenAsync(IAsyncResult e)
         {
@@ -1390,8 +1390,11 @@ namespace SkyDriveClient
                 if (OnLoginComplete != null)
                 {
                     EventArgClasses.LoginResultEventArgs args2 = new EventArgClasses.LoginResultEventArgs(LoginResult.AccessDenied, ex.Message);
-                    ClosePopup();
-                    OnLoginComplete(this, args2);
+                    Deployment.Current.Dispatcher.BeginInvoke(() =>
+                    {
+                        ClosePopup();
+                        OnLoginComplete(this, args2);
+                    });
                 }
             }
             _currentProcessType = CurrentProcessType.Idle;
@@ -1411,9 +1414,8 @@ namespace SkyDriveClient
             {
                 return;
             }
-            _currentProcessType = CurrentProcessType.GettingFiles;
-
             HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(GenerateGetFilesUrl(folder));
+            _currentProcessType = CurrentProcessType.GettingFiles;
             currentRequest = httpWebRequest;
             httpWebRequest.Method = "GET";
 
@@ -1435,9 +1437,8 @@ namespace SkyDriveClient
             {
                 return;
             }
-            _currentProcessType = CurrentProcessType.Downloading;
-
             HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(GenerateDownloadFilesUrl(fileID));
+            _currentProcessType = CurrentProcessType.Downloading;
             currentRequest = httpWebRequest;
             httpWebRequest.Method = "GET";
 
@@ -1482,7 +1483,7 @@ namespace SkyDriveClient
                     {
                         message = "";
                     }
-                    if (OnDownloadFileComplete != null)
+                    if (OnDownloadFileComplete != null && message != "")
                     {
                         EventArgClasses.DownloadFileEnevtAgrs args2 = new EventArgClasses.DownloadFileEnevtAgrs(OperationResult.Error, args.State, message, null);
                         OnDownloadFileComplete(this, args2);
@@ -1618,9 +1619,8 @@ namespace SkyDriveClient
             {
                 return;
             }
-            _currentProcessType = CurrentProcessType.CreatingFolder;
-
             HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(GenerateCreateFolderUrl(destinationFolder, folderName));
+            _currentProcessType = CurrentProcessType.CreatingFolder;
             currentRequest = httpWebRequest;
             httpWebRequest.Method = "POST";
             httpWebRequest.ContentType = "application/json";
@@ -1634,12 +1634,24 @@ namespace SkyDriveClient
             httpWebRequest.BeginGetRequestStream(this.GetRequestStreamForFolderCreeation, args);
         }
 
+        /// <summary>
+        /// The text as a quoted JSON string, escaped by the JSON serializer; null gives "".
+        /// </summary>
+        private static string JsonString(string text)
+        {
+            using (MemoryStream ms = new MemoryStream())
+            {
+                new DataContractJsonSerializer(typeof(string)).WriteObject(ms, text ?? "");
+                return Encoding.UTF8.GetString(ms.ToArray(), 0, (int)ms.Length);
+            }
+        }
+
         private void GetRequestStreamForFolderCreeation(IAsyncResult e)
         {
             ArgumentClasses.FolderCreateArguments argsParam = e.AsyncState as ArgumentClasses.FolderCreateArguments;
-            // The name and description are placed directly into the JSON text with no escaping, so
-            // a quote or backslash in either changes the JSON that is sent.
-            string postData = "{\r\n\"name\": \"" + argsParam.FolderName + "\",\r\n\"description\": \"" + argsParam.FolderDescription + "\"\r\n}";
+            // The name and description go into the JSON text as escaped JSON strings, so a quote
+            // or backslash in either stays part of its value.
+            string postData = "{\r\n\"name\": " + JsonString(argsParam.FolderName) + ",\r\n\"description\": " + JsonString(argsParam.FolderDescription) + "\r\n}";
             StreamWriter sw = null;
             try
             {
@@ -1709,6 +1721,7 @@ namespace SkyDriveClient
                 {
                     ErrorCreateFolder(response.StatusCode.ToString(), args.State);
                 }
+                response.Close();
             }
             catch (Exception ex)
             {
