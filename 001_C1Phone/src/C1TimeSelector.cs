@@ -104,7 +104,7 @@ namespace C1.Phone
 		{
 			this.ManageInput(_elementAMPMList);
 			// Any AM/PM change rebuilds SelectedTime the same way an hour or minute change does.
-			this._elementAMPMList.SelectionChanged += new SelectionChangedEventHandler(this.OnDaysListSelectionChanged);
+			this._elementAMPMList.SelectionChanged += new SelectionChangedEventHandler(this.OnAMPMListSelectionChanged);
 			this.UpdateAMPM();
 		}
 
@@ -134,7 +134,7 @@ namespace C1.Phone
 			this.UpdateSelectedTime();
 		}
 
-		private void OnDaysListSelectionChanged(object sender, SelectionChangedEventArgs e)
+		private void OnAMPMListSelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
 			this.UpdateSelectedTime();
 		}
