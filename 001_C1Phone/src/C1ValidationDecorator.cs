@@ -147,18 +147,18 @@ namespace C1.Phone
 		/// </summary>
 		public override void OnApplyTemplate( )
 		{
-			string text = string.Empty;
+			string errors = string.Empty;
 			// The base call must come first so the template's visual states exist before the state
 			// is applied below.
 			base.OnApplyTemplate( );
 
 			this._isLoaded = true;
-			if( !string.IsNullOrEmpty( text ) )
+			if( !string.IsNullOrEmpty( errors ) )
 			{
 				this._isLoaded = false;
 				if( !DesignerProperties.GetIsInDesignMode( this ) )
 				{
-					throw new InvalidOperationException( string.Format( CultureInfo.InvariantCulture, "Template cannot be applied to C1ValidationDecorator.\nDetails: {0}", new object[ ] { text } ) );
+					throw new InvalidOperationException( string.Format( CultureInfo.InvariantCulture, "Template cannot be applied to C1ValidationDecorator.\nDetails: {0}", new object[ ] { errors } ) );
 				}
 			}
 			else
