@@ -559,7 +559,7 @@ namespace C1.Phone
 		// data binding to reevaluate and display the format specified.
 		private void OnFormatChanged(string oldValue)
 		{
-			// UpdateFormat as shown always returns true. If it ever returned false, Format would
+			// UpdateFormat always returns true. If it ever returned false, Format would
 			// be restored before the exception so the control keeps a usable format.
 			if (!UpdateFormat(Format))
 			{
@@ -1233,7 +1233,7 @@ namespace C1.Phone
 				return;
 			}
 			_lastInputKey = e.Key;
-            // ProcessInputKey as shown returns false, so keys are never swallowed here and reach
+            // ProcessInputKey always returns false, so keys are never swallowed here and reach
             // TextTranslation.
             e.Handled = ProcessInputKey(e.Key, KeyboardUtil.Ctrl);
 		}
