@@ -1721,15 +1721,12 @@ namespace C1.Phone
 			}
 			StringBuilder sb = new StringBuilder(str.Length);
 
-			char cInput;
-			foreach (char item in str)
+			foreach (char cInput in str)
 			{
-				cInput = item;
-
 				// Non-ASCII decimal digits are mapped to ASCII by numeric value so the culture
 				// parser accepts them.
 				sb.Append((Char.IsDigit(cInput) && cInput > '9')//case of arabic or other culture numbers
-					? (char)((int)'0' + (int)Char.GetNumericValue(cInput))
+					? (char)('0' + (int)Char.GetNumericValue(cInput))
 					: cInput);
 			}
 			return sb.ToString();
