@@ -117,7 +117,7 @@ namespace C1.Phone
                 // Greys have no chroma, so saturation is 0 and the hue stays at the 0 set above.
                 _s = 0f;
             }
-            else if ((double)_l <= 0.5)
+            else if (_l <= half)
             {
                 // For the darker half, chroma is divided by max + min; pure red gives (1 − 0) / (1
                 // + 0) = 1.
@@ -335,8 +335,8 @@ namespace C1.Phone
             // luminance is the upper channel bound and luminance2 the lower one, and every channel
             // ends up between them. For l = 0.5 and s = 1 they are 1 and 0; for l = 0.75 and s = 1
             // they are 1 and 0.5.
-            float luminance = (float)(_l < 0.5 ? _l * (1 + _s) : _l + _s - _l * _s);
-            float luminance2 = (float)(2 * _l - luminance);
+            float luminance = _l < half ? _l * (1 + _s) : _l + _s - _l * _s;
+            float luminance2 = 2 * _l - luminance;
             // Red reads the hue a third of a turn ahead of green and blue a third behind it, each
             // wrapped back into 0–1. So h = 0 gives red 1/3, green 0 and blue about 2/3.
             float redHue = _h + oneThird;
