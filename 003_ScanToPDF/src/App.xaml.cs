@@ -59,41 +59,41 @@ namespace ScanToPDF
 
         private void CheckFolders()
         {
-            using (var _file = System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication())
+            using (var store = System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication())
             {
-                if (!_file.DirectoryExists("projects"))
+                if (!store.DirectoryExists("projects"))
                 {
-                    _file.CreateDirectory("projects");
+                    store.CreateDirectory("projects");
                 }
 
                 //Convert old project to new structure
-                if (_file.DirectoryExists("items"))
+                if (store.DirectoryExists("items"))
                 {
-                    UpgradeOldProject(_file);
+                    UpgradeOldProject(store);
                 }
 
-                if (!_file.DirectoryExists("saved"))
+                if (!store.DirectoryExists("saved"))
                 {
-                    _file.CreateDirectory("saved");
+                    store.CreateDirectory("saved");
                 }
             }
 
         }
 
-        private void UpgradeOldProject(System.IO.IsolatedStorage.IsolatedStorageFile _file)
+        private void UpgradeOldProject(System.IO.IsolatedStorage.IsolatedStorageFile store)
         {
-            var res = _file.GetFileNames("items\\*.*");
+            var res = store.GetFileNames("items\\*.*");
 
             if (res.Count() > 0)
             {
-                _file.CreateDirectory("projects\\1");
+                store.CreateDirectory("projects\\1");
 
                 foreach (var file in res)
                 {
-                    _file.MoveFile("items\\" + file, "projects\\1\\" + file);
+                    store.MoveFile("items\\" + file, "projects\\1\\" + file);
                 }
 
-                _file.DeleteDirectory("items");
+                store.DeleteDirectory("items");
 
                 AllProjects Projects = new AllProjects();
                 Projects.AddNewProject("Old Project", "1");
@@ -101,7 +101,7 @@ namespace ScanToPDF
             else
                 try
                 {
-                    _file.DeleteDirectory("items");
+                    store.DeleteDirectory("items");
                 }
                 catch
                 {
