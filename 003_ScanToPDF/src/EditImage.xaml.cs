@@ -254,7 +254,7 @@ namespace ScanToPDF
                     }
                 }
             }
-            ((IDictionary<string, object>)PhoneApplicationService.Current.State)["reload"] = true;
+            PhoneApplicationService.Current.State["reload"] = true;
             // Runs only after every stream is closed. The "reload" entry stays in
             // PhoneApplicationService state for the page navigated back to.
             NavigationService.GoBack();
@@ -343,7 +343,7 @@ namespace ScanToPDF
                     return;
                 }
 
-                var croppped = new WriteableBitmap((int)cropArea.Width, (int)cropArea.Height);
+                var cropped = new WriteableBitmap((int)cropArea.Width, (int)cropArea.Height);
 
                 // Pixels is a flat, row-major array with one int per pixel. Each row copies Width
                 // ints starting at X + (Y+y)*imageWidth. A crop at X=160, Y=50 in a 1000-wide
@@ -351,12 +351,12 @@ namespace ScanToPDF
                 for (int y = 0; y <= cropArea.Height - 1; ++y)
                 {
                     Array.Copy(writeableBMP.Pixels, (int)(cropArea.X + (cropArea.Y + y) * (imageWidth)),
-                    croppped.Pixels, (int)((y) * (cropArea.Width)),
+                    cropped.Pixels, (int)((y) * (cropArea.Width)),
                     (int)cropArea.Width);
                 }
                 // From here Source is a WriteableBitmap, so a second cut crops this result, not
                 // the file.
-                SetNewImage(croppped);
+                SetNewImage(cropped);
             }
             catch { }
         }
@@ -390,8 +390,8 @@ namespace ScanToPDF
             if (!_isLoaded)
             {
                 _isLoaded = true;
-                _fileName = (string)((IDictionary<string, object>)PhoneApplicationService.Current.State)["editFile"];
-                _projectFolder = (string)((IDictionary<string, object>)PhoneApplicationService.Current.State)["projectFolder"];
+                _fileName = (string)PhoneApplicationService.Current.State["editFile"];
+                _projectFolder = (string)PhoneApplicationService.Current.State["projectFolder"];
 
                 // Queued on the dispatcher so it runs after this Loaded handler returns.
                 // SetNewImage depends on the page's ActualWidth and ActualHeight.
