@@ -212,7 +212,7 @@ namespace ScanToPDF
                 // page never makes a new one reuse a name still in use. Max() would throw on an
                 // empty list, hence the check.
                 if (_projectPages.Count>0)
-                    max = _projectPages.Cast<PageItemClass>().Select(p => p.IndexID).Max();
+                    max = _projectPages.Select(p => p.IndexID).Max();
                 SaveNewItem(e.ChosenPhoto, max + 1);
             }
             else if (e.Error != null)
@@ -280,7 +280,7 @@ namespace ScanToPDF
 
                 int max = 0;
                 if (_projectPages.Count > 0)
-                    max = _projectPages.Cast<PageItemClass>().Select(node => node.IndexID).Max();
+                    max = _projectPages.Select(node => node.IndexID).Max();
 
                 using (var image = p.GetImage())
                     SaveNewItem(image, max + 1);
