@@ -24,14 +24,14 @@ namespace ScanToPDF.Classes
         {
             get
             {
-                return imgWidth;
+                return paperWidth;
             }
         }
         public int PaperHeight
         {
             get
             {
-                return imgHeight;
+                return paperHeight;
             }
         }
         public int ImageWidth { get; set; }
@@ -74,8 +74,8 @@ namespace ScanToPDF.Classes
                 this.PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
         }
 
-        int imgWidth = 297;
-        int imgHeight = 210;
+        int paperWidth = 297;
+        int paperHeight = 210;
 
         public PageItemClass(string folder)
         {
@@ -94,26 +94,26 @@ namespace ScanToPDF.Classes
                 {
                     using (var fileStream = isolatedStorageFile.OpenFile("projects\\" + ProjectFolder + "\\" + _fileName + ".tn", System.IO.FileMode.Open))
                     {
-                        var stream = new BitmapImage() { CreateOptions = BitmapCreateOptions.None };
-                        stream.SetSource(fileStream);
-                        _bitmap = stream;
+                        var thumbnail = new BitmapImage() { CreateOptions = BitmapCreateOptions.None };
+                        thumbnail.SetSource(fileStream);
+                        _bitmap = thumbnail;
 
                         // A square image counts as landscape here.
-                        if (stream.PixelWidth < stream.PixelHeight)
+                        if (thumbnail.PixelWidth < thumbnail.PixelHeight)
                         {
-                            imgWidth = 210;
-                            imgHeight = 297;
+                            paperWidth = 210;
+                            paperHeight = 297;
                         }
                         else
                         {
-                            imgWidth = 297;
-                            imgHeight = 210;
+                            paperWidth = 297;
+                            paperHeight = 210;
                         }
 
                         // On the thumbnail path the image sizes are the A4 millimetre values, not
                         // pixel sizes as on the other path.
-                        ImageWidth = imgWidth;
-                        ImageHeight = imgHeight;
+                        ImageWidth = paperWidth;
+                        ImageHeight = paperHeight;
                         SendPropertyChanged("PreviewImage");
                     }
                 }
@@ -135,15 +135,15 @@ namespace ScanToPDF.Classes
                             double ratio = 1.0;
                             if (writable.PixelWidth < writable.PixelHeight)
                             {
-                                imgWidth = 210;
-                                imgHeight = 297;
-                                ratio = ((double)imgHeight / (double)writable.PixelHeight);
+                                paperWidth = 210;
+                                paperHeight = 297;
+                                ratio = ((double)paperHeight / (double)writable.PixelHeight);
                             }
                             else
                             {
-                                imgWidth = 297;
-                                imgHeight = 210;
-                                ratio = ((double)imgWidth / (double)writable.PixelWidth);
+                                paperWidth = 297;
+                                paperHeight = 210;
+                                ratio = ((double)paperWidth / (double)writable.PixelWidth);
                             }
 
                             // Re-encodes as JPEG at quality 75 to get a small bitmap for the list.
