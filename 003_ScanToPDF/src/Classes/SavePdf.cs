@@ -117,7 +117,7 @@ namespace ScanToPDF.Classes
 
         /// <summary>
         /// Writes the PDF objects directly to the file; each object is given the current file
-        /// length, apparently its offset for the cross-reference table built at the end.
+        /// length, its offset for the cross-reference table built at the end.
         /// </summary>
         public void SaveProject(ProgressIndicator progressBar,string fileName, string title, ObservableCollection<PageItemClass> _projectPages, ProjectItem project)
         {
@@ -160,8 +160,8 @@ namespace ScanToPDF.Classes
                             progressBar.Value = (current / blockCount);
                             current++;
 
-                            int x, y;
-                            byte[] imageArray = Utils.GetImage(page.FileName, out x, out y, project);
+                            int imageWidth, imageHeight;
+                            byte[] imageArray = Utils.GetImage(page.FileName, out imageWidth, out imageHeight, project);
 
                             PageDict newPage = new PageDict();
                             ContentDict pageContent = new ContentDict();
@@ -170,7 +170,7 @@ namespace ScanToPDF.Classes
                             PageSize size;
                             // 842 by 595 points is A4 landscape, 595 by 842 portrait; a square
                             // photo is landscape.
-                            if (x >= y)
+                            if (imageWidth >= imageHeight)
                             {
                                 size = new PageSize(842, 595);
                             }
@@ -188,7 +188,7 @@ namespace ScanToPDF.Classes
                             // share a name.
                             string imageName = "I" + page.IndexID.ToString();
                             ImageDict newImageDict = new ImageDict();
-                            newImageDict.CreateImageDict(imageName, imageArray, x, y);
+                            newImageDict.CreateImageDict(imageName, imageArray, imageWidth, imageHeight);
                             imageDicts.Add(newImageDict);
                             newPage.AddImageResource(newImageDict.PDFImageName, newImageDict, pageContent.objectNum);
 
@@ -196,31 +196,30 @@ namespace ScanToPDF.Classes
                             PageImages imagePageContent = new PageImages();
                             double height = 0;
                             double width = 0;
-                            double max_width = 0;
                             double max_height = 0;
-                            // Size limits are A4 minus 20 points, each pair held in the order the
-                            // fit calculation below uses them.
-                            if (x >= y)
+                            double max_width = 0;
+                            // Size limits are A4 minus 20 points.
+                            if (imageWidth >= imageHeight)
                             {
-                                max_height = 822;
-                                max_width = 575;
+                                max_width = 822;
+                                max_height = 575;
                             }
                             else
                             {
-                                max_height = 575;
-                                max_width = 822;
+                                max_width = 575;
+                                max_height = 822;
                             }
-                            height = max_width;
-                            width = max_height;
-                            // Fits the image into the page: first by x, then by y if the result is
-                            // too tall. For a 1000 by 2000 portrait photo, height 575 by the first
-                            // formula is under 822, so the drawn size is 822 by 575 at offset
-                            // 10,10.
-                            height = y * (max_height / (double)x);
-                            if (height > max_width)
+                            height = max_height;
+                            width = max_width;
+                            // Fits the image into the page: first by width, then by height if the
+                            // result is too tall. For a 1000 by 2000 portrait photo, height 1150 by
+                            // the first formula is over 822, so the drawn size is 411 by 822 at
+                            // offset 10,10.
+                            height = imageHeight * (max_width / (double)imageWidth);
+                            if (height > max_height)
                             {
-                                height = max_width;
-                                width = x * (height / (double)y);
+                                height = max_height;
+                                width = imageWidth * (height / (double)imageHeight);
                             }
                             pageContent.SetStream(imagePageContent.ShowImage(imageName, 10, 10, (int)width, (int)height));
                             count = 0;

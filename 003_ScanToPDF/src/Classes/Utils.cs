@@ -73,13 +73,13 @@ namespace ScanToPDF.Classes
             return _isValid;
         }
 
-        internal static byte[] GetImage(string p,out int width,out int height, ProjectItem project)
+        internal static byte[] GetImage(string fileName,out int width,out int height, ProjectItem project)
         {
             byte[] _result = null;
             using (IsolatedStorageFile myIsolatedStorage = IsolatedStorageFile.GetUserStoreForApplication())
             {
                 BitmapImage image = null;
-                using (var file = myIsolatedStorage.OpenFile("projects\\" + project.ProjectFolder + "\\" + p, FileMode.Open))
+                using (var file = myIsolatedStorage.OpenFile("projects\\" + project.ProjectFolder + "\\" + fileName, FileMode.Open))
                 {
                     image = new BitmapImage();
                     image.CreateOptions = BitmapCreateOptions.None;
