@@ -115,15 +115,15 @@ namespace ScanToPDF
             {
                 foreach (var item in myIsolatedStorage.GetFileNames("saved\\*.*"))
                 {
-                    SavedFileItem _it = new SavedFileItem()
+                    SavedFileItem savedFile = new SavedFileItem()
                     {
                         fileName = item
                     };
                     using (var file = myIsolatedStorage.OpenFile("saved\\" + item, FileMode.Open))
                     {
-                        _it.fileSize = file.Length / 1024.0/1024.0;
+                        savedFile.fileSize = file.Length / 1024.0/1024.0;
                     }
-                    _savedFiles.Add(_it);
+                    _savedFiles.Add(savedFile);
                 }
             }
             lbFiles.ItemsSource = _savedFiles;
@@ -139,19 +139,19 @@ namespace ScanToPDF
 
             var curItem = lbFiles.ItemContainerGenerator.ContainerFromItem((sender as Microsoft.Phone.Controls.MenuItem).DataContext) as ListBoxItem;
 
-            var prj = (curItem.DataContext as SavedFileItem);
+            var savedFile = (curItem.DataContext as SavedFileItem);
 
-            RemoveFile(prj.fileName);
+            RemoveFile(savedFile.fileName);
 
         }
 
-        private void RemoveFile(string p)
+        private void RemoveFile(string fileName)
         {
             using (IsolatedStorageFile myIsolatedStorage = IsolatedStorageFile.GetUserStoreForApplication())
             {
                 try
                 {
-                    myIsolatedStorage.DeleteFile("saved\\" + p);
+                    myIsolatedStorage.DeleteFile("saved\\" + fileName);
                 }
                 catch (Exception ex)
                 {
@@ -168,9 +168,9 @@ namespace ScanToPDF
         {
             var curItem = lbFiles.ItemContainerGenerator.ContainerFromItem((sender as Microsoft.Phone.Controls.MenuItem).DataContext) as ListBoxItem;
 
-            var fit = (curItem.DataContext as SavedFileItem);
+            var savedFile = (curItem.DataContext as SavedFileItem);
 
-            _fileToUpload = fit.fileName;
+            _fileToUpload = savedFile.fileName;
 
             if (client.UserToken != null && !client.RenewRequired )
             {
@@ -274,7 +274,7 @@ namespace ScanToPDF
             }
         }
 
-        private void UploadFile(string p,bool askConfirmation)
+        private void UploadFile(string fileName,bool askConfirmation)
         {
             ShowShareDialog();
         }
@@ -341,16 +341,16 @@ namespace ScanToPDF
             {
                     ShowProgress(AppResources.st_uploadtext);
                     _isUploading = true;
-                    IsolatedStorageFileStream ms = new IsolatedStorageFileStream("saved\\" + _fileToUpload, FileMode.Open, myIsolatedStorage);
+                    IsolatedStorageFileStream fileStream = new IsolatedStorageFileStream("saved\\" + _fileToUpload, FileMode.Open, myIsolatedStorage);
                     try
                     {
                         PhoneApplicationService.Current.UserIdleDetectionMode = IdleDetectionMode.Disabled;
-                        client.UploadFileAsync("me/skydrive", _fileToUpload, ms, true, null);
+                        client.UploadFileAsync("me/skydrive", _fileToUpload, fileStream, true, null);
                     }
                     catch (Exception ex)
                     {
                         PhoneApplicationService.Current.UserIdleDetectionMode = IdleDetectionMode.Enabled;
-                        ms.Close();
+                        fileStream.Close();
                         HideProgress();
                         MessageBox.Show(AppResources.st_errorUpload + Environment.NewLine + ex.Message);
                     }
