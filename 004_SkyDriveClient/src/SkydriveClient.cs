@@ -951,7 +951,7 @@ namespace SkyDriveClient
             BackgroundWorker bw = sender as BackgroundWorker;
             UploadFileArguments uploadFileArguments = e.Argument as UploadFileArguments;
 
-            string url = GenerateUploadUrl(e.Argument as UploadFileArguments);
+            string url = GenerateUploadUrl(uploadFileArguments);
             HttpWebRequest uploadRequest = WebRequest.Create(url) as HttpWebRequest;
             currentRequest = uploadRequest;
             uploadRequest.Method = "PUT";
