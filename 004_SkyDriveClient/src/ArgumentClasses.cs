@@ -1,5 +1,5 @@
 // The library's request state classes that SkydriveClient passes through its asynchronous
-// calls; they were missing from the repo and are written from their callers.
+// calls.
 using System;
 using System.IO;
 using System.Net;

@@ -1,5 +1,4 @@
-// The library's result classes that SkydriveClient hands to its completion events; they were
-// missing from the repo and are written from their callers.
+// The library's result classes that SkydriveClient hands to its completion events.
 using System;
 using System.IO;
 using System.Collections.Generic;

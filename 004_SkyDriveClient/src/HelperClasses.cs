@@ -1,5 +1,4 @@
-// The library's JSON helpers that SkydriveClient reads the REST answers with; they were missing
-// from the repo and are written from their callers.
+// The library's JSON helpers that SkydriveClient reads the REST answers with.
 using System;
 using System.IO;
 using System.Text;

@@ -1,5 +1,4 @@
-// The library's data classes: the token endpoint's answer and one SkyDrive item; they were
-// missing from the repo and are written from their callers.
+// The library's data classes: the token endpoint's answer and one SkyDrive item.
 using System;
 using System.Runtime.Serialization;
 
