@@ -57,17 +57,10 @@ namespace SkyDriveClient
 
 namespace SkyDriveClient.EventArgClasses
 {
-	public class UpdateFileEventArgs : EventArgs
+	public class UpdateFileEventArgs : StandardOperationArgs
 	{
-		public OperationResult Result;
-		public String Error;
-        public Object State;
-
-        public UpdateFileEventArgs(OperationResult result, String error, Object state)
+        public UpdateFileEventArgs(OperationResult result, String error, Object state) : base(result, error, state)
         {
-		    Result = result;
-		    Error = error;
-            State = state;
         }
 	}
 
